@@ -88,16 +88,12 @@ namespace udc_zip
             Console.WriteLine("开始打包插件");
             var zipfilename = GetZipFileName();
             // When an archive with the config name already exists, a timestamped name is used
-            // instead, so the file checked before signing below is the older archive, not the one
-            // just built.
+            // instead, and that new archive is the one signed below.
             if (File.Exists(zipfilename + ".zip"))
             {
-                ZipFile.CreateFromDirectory("./publish", zipfilename + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zip");
+                zipfilename += DateTime.Now.ToString("yyyyMMddHHmmss");
             }
-            else
-            {
-                ZipFile.CreateFromDirectory("./publish", zipfilename + ".zip");
-            }
+            ZipFile.CreateFromDirectory("./publish", zipfilename + ".zip");
             Console.WriteLine("打包成功");
             // The staging folder is removed after packing, so only the archive stays behind.
             Directory.Delete("./publish", true);
@@ -132,7 +128,7 @@ namespace udc_zip
             // This is a plain string split, not a JSON parser: any key or value holding a comma,
             // brace, colon or line break is cut apart, and only the text before the second colon
             // is kept as the value.
-            var strs = File.ReadAllText("publish\\main\\config.json").Split(new string[] { ",", "}", "{", "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Trim()).ToList();
+            var strs = File.ReadAllText("./publish/main/config.json").Split(new string[] { ",", "}", "{", "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Trim()).ToList();
             foreach (var str in strs)
             {
                 if (!string.IsNullOrEmpty(str))
@@ -223,10 +219,9 @@ namespace udc_zip
                 {
                     string name = Path.GetFileName(folder);
                     string dest = Path.Combine(destFolder, name);
-                    // The match is a substring test on the whole lowercased path, so any folder
-                    // whose path contains "obj" or "publish" anywhere is skipped along with
-                    // everything under it.
-                    if (!(folder.ToLower().Contains("obj") || folder.ToLower().Contains("publish")))
+                    // Only folders named obj or publish are skipped, along with everything under
+                    // them.
+                    if (!(name.ToLower() == "obj" || name.ToLower() == "publish"))
                         CopyFolder(folder, dest);//构建目标路径,递归复制文件
                 }
                 return 1;
