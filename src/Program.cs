@@ -74,7 +74,11 @@ namespace udc_zip
             }
 
             Console.WriteLine("开始编译"+projectname);
-            RunCmd($"dotnet publish -c Release -o publish/main \"{projectname}\"");
+            if (!RunCmd($"dotnet publish -c Release -o publish/main \"{projectname}\""))
+            {
+                Console.WriteLine("编译失败");
+                return;
+            }
             DelFile("publish/main");
             CopyFile("publish/main");
             if (!Directory.Exists("./publish/source"))
@@ -84,7 +88,10 @@ namespace udc_zip
             
             // This must run after publish/main is built; publish is excluded by the folder filter,
             // so the copy does not recurse into its own output.
-            CopyFolder("./", "./publish/source");
+            if (CopyFolder("./", "./publish/source") == 0)
+            {
+                return;
+            }
             Console.WriteLine("开始打包插件");
             var zipfilename = GetZipFileName();
             // When an archive with the config name already exists, a timestamped name is used
@@ -169,6 +176,7 @@ namespace udc_zip
                     myPro.StartInfo.RedirectStandardError = true;//重定向标准错误输出
                     myPro.StartInfo.CreateNoWindow = true;//不显示程序窗口
                     myPro.Start();//启动程序
+                    var error = myPro.StandardError.ReadToEndAsync();
 
                     //向cmd窗口写入命令
                     string str = string.Format(cmdStr + " &exit");
@@ -178,12 +186,13 @@ namespace udc_zip
                     //获取cmd窗口的输出信息
                     string output = myPro.StandardOutput.ReadToEnd();
                     Console.WriteLine(output);
+                    Console.Write(error.Result);
 
                     //等待程序执行完退出进程
                     myPro.WaitForExit();
-                    // True means cmd ran to the end, not that the publish succeeded; the build's
-                    // exit code is never checked.
-                    result = true;
+                    // cmd's closing exit passes on the publish's exit code, so true means the
+                    // build succeeded.
+                    result = myPro.ExitCode == 0;
                 }
             }
             catch (Exception e)
@@ -221,16 +230,16 @@ namespace udc_zip
                     string dest = Path.Combine(destFolder, name);
                     // Only folders named obj or publish are skipped, along with everything under
                     // them.
-                    if (!(name.ToLower() == "obj" || name.ToLower() == "publish"))
-                        CopyFolder(folder, dest);//构建目标路径,递归复制文件
+                    if (!(name.ToLower() == "obj" || name.ToLower() == "publish") && CopyFolder(folder, dest) == 0)
+                        return 0;//构建目标路径,递归复制文件
                 }
                 return 1;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                // Any exception stops copying partway; files already copied stay and 0 is
-                // returned.
+                // Any exception stops copying partway; 0 is passed up through the recursive
+                // calls, so packing stops instead of using an incomplete copy.
                 return 0;
             }
         }

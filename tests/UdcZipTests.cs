@@ -66,6 +66,10 @@ namespace udc_zip.Tests
         {
             Assert.Contains("当前目录不存在项目文件", Run(NewDir(), "N", null));
             Assert.Contains("插件打包必要文件不存在[config.json]", Run(MakePlugin(false), "N", null));
+            var broken = MakePlugin(true);
+            File.WriteAllText(Path.Combine(broken, "Broken.cs"), "namespace Demo { class Broken { int a = \"s\"; } }");
+            Assert.Contains("编译失败", Run(broken, "N", null));
+            Assert.Empty(Directory.GetFiles(broken, "*.zip"));
         }
 
         [Fact]
