@@ -230,8 +230,8 @@ namespace udc_zip
                     string dest = Path.Combine(destFolder, name);
                     // Only folders named obj or publish are skipped, along with everything under
                     // them.
-                    if (!(name.ToLower() == "obj" || name.ToLower() == "publish") && CopyFolder(folder, dest) == 0)
-                        return 0;//构建目标路径,递归复制文件
+                    if (!(name.ToLower() == "obj" || name.ToLower() == "publish") && CopyFolder(folder, dest) == 0)//构建目标路径,递归复制文件
+                        return 0;
                 }
                 return 1;
             }
