@@ -15,8 +15,6 @@ namespace udc_zip
 
         static void Main(string[] args)
         {
-            Guid g = Guid.NewGuid();
-            var gstr = g.ToString(); 
             //命令行第1个参数为zip包名称
             if (args.Length > 0)
             {
